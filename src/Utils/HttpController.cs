@@ -21,7 +21,7 @@ namespace norveren.Utils
             this.window = window;
         }
 
-        public const string API_BASE = "https://oblerio.cn";
+        public static string API_BASE = "https://oblerio.cn";
 
         private ResponseEvent responseEvent;
 

@@ -54,6 +54,7 @@ namespace norveren
         {
             InitializeComponent();
             this.DataContext = this;
+            httpController.setWindow(this);
         }
 
 

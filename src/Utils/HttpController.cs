@@ -301,10 +301,9 @@ namespace norveren.Utils
 
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            // The done flag is true only when per-chunk progress reached 100. That
-                            // needs a known Content-Length, so a download without one ends with
-                            // (100, false) just like an incomplete one.
-                            if (progress >= 100)
+                            // The done flag is true when per-chunk progress reached 100, or when
+                            // the server sent no Content-Length and the stream was read to its end.
+                            if (progress >= 100 || contentLength < 0)
                             {
                                 action?.Invoke(100, true);
                             }

@@ -210,7 +210,7 @@ namespace norveren.Utils
                         client.DownloadFile(url, savePath);
                         // The completion action runs on the UI thread and only after the whole
                         // file was written. On error it is not called, and the message is shown
-                        // and traced instead.
+                        // on the UI thread and traced instead.
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             action?.Invoke();
@@ -219,7 +219,10 @@ namespace norveren.Utils
                     }
                     catch (Exception e)
                     {
-                        HandyControl.Controls.MessageBox.Error(e.Message);
+                        Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            HandyControl.Controls.MessageBox.Error(e.Message);
+                        });
                         Trace.WriteLine(e.Message);
                     }
                 }

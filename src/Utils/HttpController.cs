@@ -248,7 +248,7 @@ namespace norveren.Utils
                 using (HttpResponseMessage response = httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).Result)
                 {
                     // A failure status throws here, before the file is opened, so no progress
-                    // callback runs.
+                    // callback runs and the message is shown instead.
                     response.EnsureSuccessStatusCode();
 
                     using (Stream contentStream = response.Content.ReadAsStreamAsync().Result)
@@ -317,7 +317,17 @@ namespace norveren.Utils
                         });
                     }
                 }
-            });
+            }).ContinueWith(t =>
+            {
+                // A failure status or a network error ends the download: its message is traced
+                // and shown on the UI thread.
+                string message = t.Exception.GetBaseException().Message;
+                Trace.WriteLine(message);
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    HandyControl.Controls.MessageBox.Error(message);
+                });
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
     }

@@ -160,7 +160,7 @@ namespace norveren
                                     List<FileInfo> allFileList = FindAllFiles(outPath); //调用函数，获取目标文件夹下面所有文件
                                     foreach (FileInfo file in allFileList)
                                     {
-                                        string[] a = file.FullName.Split(new string[] { sVersion }, StringSplitOptions.None);
+                                        string[] a = file.FullName.Split(new string[] { sVersion }, 2, StringSplitOptions.None);
                                         if (!File.Exists(directoryInfo.FullName + a[1]))
                                         {
                                             var p = (directoryInfo.FullName + a[1]).Replace(file.Name, "");

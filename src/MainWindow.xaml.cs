@@ -144,14 +144,14 @@ namespace norveren
                                 try
                                 {
                                     //解压路径及名称  
-                                    string directoryPath = savePath + update_pack;
+                                    string zipPath = savePath + update_pack;
                                     //要解压到路径  
                                     string outPath = savePath + sVersion + "\\";
                                     if (!Directory.Exists(outPath))
                                     {
                                         Directory.CreateDirectory(outPath);
                                     }
-                                    using (ZipFile zip = new ZipFile(directoryPath, System.Text.Encoding.GetEncoding("GBK")))
+                                    using (ZipFile zip = new ZipFile(zipPath, System.Text.Encoding.GetEncoding("GBK")))
                                     {
                                         //已存在文件替换
                                         zip.ExtractAll(outPath, ExtractExistingFileAction.OverwriteSilently);
@@ -160,16 +160,16 @@ namespace norveren
                                     List<FileInfo> allFileList = FindAllFiles(outPath); //调用函数，获取目标文件夹下面所有文件
                                     foreach (FileInfo file in allFileList)
                                     {
-                                        string[] a = file.FullName.Split(new string[] { sVersion }, 2, StringSplitOptions.None);
-                                        if (!File.Exists(directoryInfo.FullName + a[1]))
+                                        string[] pathParts = file.FullName.Split(new string[] { sVersion }, 2, StringSplitOptions.None);
+                                        if (!File.Exists(directoryInfo.FullName + pathParts[1]))
                                         {
-                                            var p = (directoryInfo.FullName + a[1]).Replace(file.Name, "");
-                                            if (!Directory.Exists(p))
+                                            var targetDir = (directoryInfo.FullName + pathParts[1]).Replace(file.Name, "");
+                                            if (!Directory.Exists(targetDir))
                                             {
-                                                Directory.CreateDirectory(p);
+                                                Directory.CreateDirectory(targetDir);
                                             }
                                         }
-                                        File.Copy(file.FullName, directoryInfo.FullName + a[1], true);
+                                        File.Copy(file.FullName, directoryInfo.FullName + pathParts[1], true);
                                     }
                                 }
                                 catch (Exception)
